@@ -2,8 +2,6 @@ using ArchitectureLayer.Architecture;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Attributes;
-using Ps2Interpreter.Architecture;
-using SystemDevice.ReagentsPackaging;
 
 namespace Ps2ParametersManager
 {
