@@ -60,6 +60,7 @@ namespace Example
 				case "disconnect": host.Port.UpdateParameterAfterDisconnect(); return "parameters refreshed";
 				case "todisplayed": return host.Port.TransformRealValueToDisplayedValue(Attribute(host, argument), rest) ?? "(null)";
 				case "toreal": return host.Port.TransformDisplayedValueToRealValue(Attribute(host, argument), rest) ?? "(null)";
+				case "unit": return argument + " unit: " + host.Port.GetParameterUnitID(argument);
 				case "mixed": return argument + " mixed: " + host.Port.IsMixedTypeParameter(argument);
 				case "release": host.Brick.Release(); return "brick released";
 				case "released": return "released: " + host.Port.Released();

@@ -428,8 +428,9 @@ namespace Ps2ParametersManager
 
         /// <summary>
         /// Finds the extra-data Persist attribute, forces it to match the drive mode and applies it
-        /// once. The handler is detached straight after the call, so later user changes to Persist
-        /// do not go through persistAttribute_ValueChanged.
+        /// once. The handler stays attached, so later user changes to Persist go through
+        /// persistAttribute_ValueChanged; it is detached first so that a later model load does not
+        /// attach it twice.
         /// </summary>
         private void RagisterErrorPersistanceValueChagne()
         {
@@ -438,9 +439,9 @@ namespace Ps2ParametersManager
             if (persistAttribute != null)
             {
                 this.UpdatePersistanceCheckBox(persistAttribute);
+                persistAttribute.ValueChanged -= new IAttributeValueChangedHandler(persistAttribute_ValueChanged);
                 persistAttribute.ValueChanged += new IAttributeValueChangedHandler(persistAttribute_ValueChanged);
                 UpdateErrorParametersPersistance(persistAttribute.AsBoolean());
-                persistAttribute.ValueChanged -= new IAttributeValueChangedHandler(persistAttribute_ValueChanged);
 
             }
         }

@@ -19,6 +19,7 @@ namespace Ps2ParametersManager
         string TransformRealValueToDisplayedValue(IAttribute relatedAttribute, string realValue);
         string TransformDisplayedValueToRealValue(IAttribute relatedAttribute, string displayedValue);
         bool IsMixedTypeParameter(string parameterID);
+        string GetParameterUnitID(string sMnemo);
     }
 
     public class Ps2ParametersManagerPort : ParametersManagerPort, IPs2ParametersManagerPort
@@ -74,10 +75,6 @@ namespace Ps2ParametersManager
             return ps2ParameterManagerBrick.TransformDisplayedValueToRealValue(relatedAttribute, displayedValue);
         }
 
-        /// <summary>
-        /// This member is not declared on IPs2ParametersManagerPort, so callers holding only the
-        /// interface cannot reach it.
-        /// </summary>
         public string GetParameterUnitID(string sMnemo)
         {
             return ps2ParameterManagerBrick.GetParamterUId(sMnemo);
