@@ -69,6 +69,7 @@ namespace Tests
 			File.WriteAllText(configFile, "<Ps2ParametersManager><Ps2PamFile file=\"missing.pam.xml\" /></Ps2ParametersManager>");
 
 			new Host(DataFolder, null, this.log, configFile);
+			File.Delete(configFile);
 
 			Assert.Contains("dialog Msg_Ico_Critical Msg_Bt_OK \"Invalid library file\": The drive library could not be loaded.", this.log.ToString());
 		}
