@@ -3,6 +3,7 @@
 // MDL#model|CFG#configuration|PRM#parameter|ATB#attribute. The real framework is part of the host
 // program; this one keeps only what the bricks and the host call.
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml;
 
@@ -79,7 +80,7 @@ namespace ParametersManager.Architecture
 		{
 			foreach (string modelFilePath in modelFilePaths)
 			{
-				this.AddModel(modelFilePath, null);
+				this.AddModel(File.ReadAllText(modelFilePath));
 			}
 			foreach (string dataBuffer in modelDataBuffers ?? new List<string>())
 			{
@@ -92,7 +93,7 @@ namespace ParametersManager.Architecture
 		/// </summary>
 		public virtual void LoadModelFromResource(string modelBuffer, string modelDataBuffer)
 		{
-			this.AddModel(null, modelBuffer);
+			this.AddModel(modelBuffer);
 			this.LoadData(modelDataBuffer);
 		}
 
@@ -101,21 +102,14 @@ namespace ParametersManager.Architecture
 		/// </summary>
 		public virtual void LoadModelFromResource(string moduleId, string modelFilePath, string modelDataBuffer)
 		{
-			this.AddModel(modelFilePath, null);
+			this.AddModel(File.ReadAllText(modelFilePath));
 			this.LoadData(modelDataBuffer);
 		}
 
-		private void AddModel(string modelFilePath, string modelBuffer)
+		private void AddModel(string modelBuffer)
 		{
 			XmlDocument modelDocument = new XmlDocument();
-			if (modelFilePath != null)
-			{
-				modelDocument.Load(modelFilePath);
-			}
-			else
-			{
-				modelDocument.LoadXml(modelBuffer);
-			}
+			modelDocument.LoadXml(modelBuffer);
 			this.models.Add(new Model(modelDocument.DocumentElement));
 		}
 
