@@ -219,7 +219,7 @@ namespace Ps2ParametersManager
             {
                 IAttribute mode_atv31 = device.ParametersManager.GetAttribute(MODE_ATB_ATV31);
                 IAttribute mode_atv312 = device.ParametersManager.GetAttribute(MODE_ATB_ATV312);
-                if (mode_atv31.AsString().Equals("YES", StringComparison.OrdinalIgnoreCase))
+                if (mode_atv31 != null && mode_atv31.AsString().Equals("YES", StringComparison.OrdinalIgnoreCase))
                 {
                     device.FunctionManager.ChangeFunctionState("SystemFunctions", "SelectPrintableData", "Status.hidden", "true");
                 }
@@ -805,7 +805,7 @@ namespace Ps2ParametersManager
             if (ncv != null)
             {
                 sValue = ncv.AsString();
-                parseStatus = parseStatus && (ushort.TryParse(sValue, out uiValue));
+                parseStatus = ushort.TryParse(sValue, out uiValue) && parseStatus;
             }
 
             ValueByMnemo.Add("NCV", uiValue);
@@ -815,7 +815,7 @@ namespace Ps2ParametersManager
             if (VCAL != null)
             {
                 sValue = VCAL.AsString();
-                parseStatus = parseStatus && (ushort.TryParse(sValue, out uiValue1));
+                parseStatus = ushort.TryParse(sValue, out uiValue1) && parseStatus;
             }
             ValueByMnemo.Add("VCAL", uiValue1);
 
@@ -823,7 +823,7 @@ namespace Ps2ParametersManager
             if (spn != null)
             {
                 sValue = spn.AsString();
-                parseStatus = parseStatus && (ushort.TryParse(sValue, out uiValue2));
+                parseStatus = ushort.TryParse(sValue, out uiValue2) && parseStatus;
             }
             ValueByMnemo.Add("SPN", uiValue2);
             
@@ -864,7 +864,7 @@ namespace Ps2ParametersManager
             if (sfe1 != null)
             {
                 sValue = sfe1.AsString();
-                parseStatus = parseStatus && (ushort.TryParse(sValue, out uiValue4));
+                parseStatus = ushort.TryParse(sValue, out uiValue4) && parseStatus;
             }
 
             ValueByMnemo.Add("SFE1", uiValue4);
@@ -873,7 +873,7 @@ namespace Ps2ParametersManager
             if (sfe2 != null)
             {
                 sValue = sfe2.AsString();
-                parseStatus = parseStatus && (ushort.TryParse(sValue, out uiValue5));
+                parseStatus = ushort.TryParse(sValue, out uiValue5) && parseStatus;
             }
             ValueByMnemo.Add("SFE2", uiValue5);
 
@@ -884,7 +884,7 @@ namespace Ps2ParametersManager
                 if (O1CT != null)
                 {
                     sValue = O1CT.AsString();
-                    parseStatus = parseStatus && (ushort.TryParse(sValue, out uiValue6));
+                    parseStatus = ushort.TryParse(sValue, out uiValue6) && parseStatus;
                 }
 
                 ValueByMnemo.Add("O1CT", uiValue6);
@@ -893,7 +893,7 @@ namespace Ps2ParametersManager
                 if (GPRX != null)
                 {
                     sValue = GPRX.AsString();
-                    parseStatus = parseStatus && (ushort.TryParse(sValue, out uiValue7));
+                    parseStatus = ushort.TryParse(sValue, out uiValue7) && parseStatus;
                 }
                 ValueByMnemo.Add("GPRX", (ushort)uiValue7);
             }
@@ -951,7 +951,7 @@ namespace Ps2ParametersManager
                                 // parameters already read-only stay read-only.
                                 if (!((IAttribute)param.GetAttribute(_ATTRIBUTE_READ_ONLY)).AsBoolean())
                                 {
-                                    ((IAttribute)param.GetAttribute(_ATTRIBUTE_READ_ONLY)).ChangeFrom(this, isPowerSUpply);
+                                    ((IAttribute)param.GetAttribute(_ATTRIBUTE_READ_ONLY)).ChangeFrom(this, this.gatingOffActivated);
                                 }
                             }
                         }
@@ -967,7 +967,10 @@ namespace Ps2ParametersManager
             this.retrieveExtendedValues(out ValueByMnemo);
             foreach (KeyValuePair<string, ushort> valuePair in ValueByMnemo)
             {
-                this.ps2Interpreter.SetParameterCurrentValue(valuePair.Key, valuePair.Value);
+                lock (m_LockingObject)
+                {
+                    this.ps2Interpreter.SetParameterCurrentValue(valuePair.Key, valuePair.Value);
+                }
             }
 
         }

@@ -60,6 +60,24 @@ namespace Tests
 			Assert.Equal("MDL#DeviceParameters|CFG#RAM|PRM#ULN", Get(host, "MDL#ExtraDataPM|CFG#SlowChannels|PRM#Channel4|ATB#ParameterPath"));
 			Assert.Contains("scope reloaded", this.log.ToString());
 			Assert.Contains("function SystemFunctions.SelectPrintableData Status.hidden = true", this.log.ToString());
+
+			// An identification text that is no number leaves the ones after it as they are.
+			Set(host, "MDL#Topology|CFG#System_New|CFG#DriveAtv31_New|PRM#DriveAtv31_Identification|ATB#DriveAtv31_NCV", "V5");
+			host.SystemDevice.ApplyTopology();
+			Assert.Equal("0", Get(host, RAM + "NCV|ATB#Value"));
+			Assert.Equal("2", Get(host, RAM + "VCAL|ATB#Value"));
+
+			// A topology that gives only the ATV312's mode.
+			string folder = Directory.CreateTempSubdirectory().FullName;
+			foreach (string file in Directory.GetFiles(DataFolder))
+			{
+				File.WriteAllText(Path.Combine(folder, Path.GetFileName(file)), File.ReadAllText(file)
+					.Replace("DriveAtv31_IsStandardMode", "DriveAtv31_Unused").Replace("IsStandardMode\" Type=\"String\" Value=\"\"", "IsStandardMode\" Type=\"String\" Value=\"YES\""));
+			}
+			this.log.GetStringBuilder().Clear();
+			new Host(folder, null, this.log).Start();
+			Directory.Delete(folder, true);
+			Assert.Contains("function SystemFunctions.SelectPrintableData Status.hidden = true", this.log.ToString());
 		}
 
 		[Fact]
