@@ -41,7 +41,7 @@ namespace Ps2ParametersManager
 		/// Copy of gatingOffActivated. While it is true, UpdateParameterReadOnlyAttribute leaves
 		/// ReadOnly states untouched.
 		/// </summary>
-		private bool motroRunning;
+		private bool motorRunning;
         /// <summary>
         /// Serializes every call into ps2Interpreter.
         /// </summary>
@@ -53,7 +53,7 @@ namespace Ps2ParametersManager
         private const string MOTOR_RUNNING = "MotorRunning";
         private const string CURRENT_INJECTION = "CurrentInjection";
         private const string _VALUE = "value";
-        private const string ENVIRONEMENT_MODEL_ID = "Environment";
+        private const string ENVIRONMENT_MODEL_ID = "Environment";
         private const string DEVICE_PARAMETER_MODEL_ID = "DeviceParameters";
         private const string DEVICE_STATES_CONFIG = "DeviceStates";
         private const string APPLICATIVE_STATES_CONFIG = "ApplicativeStates";
@@ -396,7 +396,7 @@ namespace Ps2ParametersManager
 
             // This call must run before DisableConsistency and the value push, because it fixes
             // which fault parameters are persisted.
-            this.RagisterErrorPersistanceValueChagne();
+            this.RegisterErrorPersistanceValueChange();
             this.DisableConsistency();
 
 			if(bConfLoading)
@@ -432,7 +432,7 @@ namespace Ps2ParametersManager
         /// persistAttribute_ValueChanged; it is detached first so that a later model load does not
         /// attach it twice.
         /// </summary>
-        private void RagisterErrorPersistanceValueChagne()
+        private void RegisterErrorPersistanceValueChange()
         {
             ParametersManagerBrick brick = this.Kernel.ElementsProvider.GetElement<ParametersManagerBrick>(systemExtraDataPMFullId);
             persistAttribute = brick.parameterManagerPort.GetAttribute("MDL#ExtraDataPM|CFG#ErrorStaus|ATB#Persist");
@@ -907,13 +907,13 @@ namespace Ps2ParametersManager
         {
            
             IDeviceBrick subDevice = null;
-            bool isPowerSUpply = false;
+            bool isOnline = false;
             IDeviceBrick subDevice1 = this.Kernel.ElementsProvider.GetElement<DeviceBrick>(MODEL_PATH);
                
             IParametersManagerPort extraDataModel = subDevice1.ExtraDataParametersManager;
             if (extraDataModel != null)
             {
-                IModel EnvironmentModel = extraDataModel.GetModel(ENVIRONEMENT_MODEL_ID);
+                IModel EnvironmentModel = extraDataModel.GetModel(ENVIRONMENT_MODEL_ID);
                 if (EnvironmentModel != null)
                 {
                     IConfiguration deviceConfig = EnvironmentModel.GetConfiguration(DEVICE_STATES_CONFIG);
@@ -923,18 +923,18 @@ namespace Ps2ParametersManager
                     string connectionStatus = parAttribute.AsString();
                     if (connectionStatus == "ONLINE")
                     {
-                        isPowerSUpply = true;
+                        isOnline = true;
                     }
                     else
                     {
-                        isPowerSUpply = false;
+                        isOnline = false;
                     }
-                    bool mootrorRunning = ((IAttribute)deviceConfig.GetParameter(MOTOR_RUNNING).GetAttribute(VALUE_ATT_ID)).AsBoolean();
-                    bool curruentInjection = ((IAttribute)deviceConfig.GetParameter(CURRENT_INJECTION).GetAttribute(VALUE_ATT_ID)).AsBoolean();
+                    bool isMotorRunning = ((IAttribute)deviceConfig.GetParameter(MOTOR_RUNNING).GetAttribute(VALUE_ATT_ID)).AsBoolean();
+                    bool isCurrentInjection = ((IAttribute)deviceConfig.GetParameter(CURRENT_INJECTION).GetAttribute(VALUE_ATT_ID)).AsBoolean();
                     
-                    if (this.gatingOffActivated != ((mootrorRunning || curruentInjection) && isPowerSUpply))
+                    if (this.gatingOffActivated != ((isMotorRunning || isCurrentInjection) && isOnline))
                     {
-                        this.gatingOffActivated = ((mootrorRunning || curruentInjection) && isPowerSUpply);
+                        this.gatingOffActivated = ((isMotorRunning || isCurrentInjection) && isOnline);
 
                         foreach (IDeviceBrick si in subDevice1.SubDevices.Values)
                         {
@@ -944,8 +944,8 @@ namespace Ps2ParametersManager
                         if (subDevice != null)
                         {
                             IModel ramModel = subDevice.ParametersManager.GetModel(DEVICE_PARAMETER_MODEL_ID);
-                            IGroup gettinOffGroup = ramModel.GetGroup("GATTING_OFF");
-                            foreach (IParameter param in gettinOffGroup.GetParameters())
+                            IGroup gatingOffGroup = ramModel.GetGroup("GATTING_OFF");
+                            foreach (IParameter param in gatingOffGroup.GetParameters())
                             {
                                 // Only parameters that are not already read-only are changed, so
                                 // parameters already read-only stay read-only.
@@ -956,7 +956,7 @@ namespace Ps2ParametersManager
                             }
                         }
                     }
-                    this.motroRunning = this.gatingOffActivated;
+                    this.motorRunning = this.gatingOffActivated;
                 }
             }
         }
@@ -1031,7 +1031,7 @@ namespace Ps2ParametersManager
 		/// </summary>
 		protected virtual void UpdateParameterReadOnlyAttribute(string sMnemo, IParameter parameter)
 		{
-            if (this.motroRunning != true)
+            if (this.motorRunning != true)
             {
                 IExtendedAttribute roa = parameter.GetAttribute(_ATTRIBUTE_READ_ONLY);
                 if (roa != null)
@@ -1085,7 +1085,7 @@ namespace Ps2ParametersManager
 			}
 
 			IExtendedAttribute Value = param.GetAttribute(_ATTRIBUTE_VALUE);
-            IExtendedAttribute displayedValuea = param.GetAttribute(_ATTRIBUTE_DISPLAYED_VALUE);
+            IExtendedAttribute displayedValue = param.GetAttribute(_ATTRIBUTE_DISPLAYED_VALUE);
 
 			IExtendedAttribute FactoryValue = param.GetAttribute(_ATTRIBUTE_FACTORYVALUE);
 
@@ -1099,7 +1099,7 @@ namespace Ps2ParametersManager
 					{
 						ModifiedFS.ChangeFrom(this, true);
 
-						ModifiedFS = displayedValuea != null ? displayedValuea.GetProperty(_PROPERTY_MODIFIEDFS) : null;
+						ModifiedFS = displayedValue != null ? displayedValue.GetProperty(_PROPERTY_MODIFIEDFS) : null;
 
 						if (ModifiedFS != null)
 						{
@@ -1110,7 +1110,7 @@ namespace Ps2ParametersManager
 					{
 						ModifiedFS.ChangeFrom(this, false);
 
-						ModifiedFS = displayedValuea != null ? displayedValuea.GetProperty(_PROPERTY_MODIFIEDFS) : null;
+						ModifiedFS = displayedValue != null ? displayedValue.GetProperty(_PROPERTY_MODIFIEDFS) : null;
 
 						if (ModifiedFS != null)
 						{
