@@ -265,10 +265,10 @@ namespace Ps2ParametersManager
                         {
                             for (int i = 0; i < 4; i++)
                             {
-                                IParameter parameter1 = slowModel.GetParameters()[i];
-                                if (parameter1 != null)
+                                IParameter parameter = slowModel.GetParameters()[i];
+                                if (parameter != null)
                                 {
-                                    ((IAttribute)parameter1.GetAttribute("ParameterDeviceName")).ChangeFrom(this, subDevicePath);
+                                    ((IAttribute)parameter.GetAttribute("ParameterDeviceName")).ChangeFrom(this, subDevicePath);
                                 }
                             }
                             #region parameterPath
@@ -531,8 +531,8 @@ namespace Ps2ParametersManager
         private void UpdateErrorParametersPersistance(bool persist)
         {
             IDeviceBrick subDevice = null;
-            IDeviceBrick subDevice1 = this.Kernel.ElementsProvider.GetElement<DeviceBrick>(MODEL_PATH);
-            foreach (IDeviceBrick si in subDevice1.SubDevices.Values)
+            IDeviceBrick systemDevice = this.Kernel.ElementsProvider.GetElement<DeviceBrick>(MODEL_PATH);
+            foreach (IDeviceBrick si in systemDevice.SubDevices.Values)
             {
                 subDevice = si;
             }
@@ -793,39 +793,39 @@ namespace Ps2ParametersManager
 			}
 
             string sValue = null;
-            ushort uiValue = 0;
-            ushort uiValue1 = 0;
-            ushort uiValue2 = 0;
-            ushort uiValue3 = 0;
-            ushort uiValue4 = 0;
-            ushort uiValue5 = 0;
-            ushort uiValue6 = 0;
-            ushort uiValue7 = 0;
+            ushort uiNcv = 0;
+            ushort uiVcal = 0;
+            ushort uiSpn = 0;
+            ushort uiArea = 0;
+            ushort uiSfe1 = 0;
+            ushort uiSfe2 = 0;
+            ushort uiO1ct = 0;
+            ushort uiGprx = 0;
             IAttribute ncv = refParam.GetAttribute(driveRef + "_NCV");
             if (ncv != null)
             {
                 sValue = ncv.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiValue) && parseStatus;
+                parseStatus = ushort.TryParse(sValue, out uiNcv) && parseStatus;
             }
 
-            ValueByMnemo.Add("NCV", uiValue);
+            ValueByMnemo.Add("NCV", uiNcv);
 
 
             IAttribute VCAL = refParam.GetAttribute(driveRef + "_VCAL");
             if (VCAL != null)
             {
                 sValue = VCAL.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiValue1) && parseStatus;
+                parseStatus = ushort.TryParse(sValue, out uiVcal) && parseStatus;
             }
-            ValueByMnemo.Add("VCAL", uiValue1);
+            ValueByMnemo.Add("VCAL", uiVcal);
 
             IAttribute spn = refParam.GetAttribute(driveRef + "_SPN");
             if (spn != null)
             {
                 sValue = spn.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiValue2) && parseStatus;
+                parseStatus = ushort.TryParse(sValue, out uiSpn) && parseStatus;
             }
-            ValueByMnemo.Add("SPN", uiValue2);
+            ValueByMnemo.Add("SPN", uiSpn);
             
             IAttribute are = refParam.GetAttribute(driveRef + "_Area");
             if (are != null)
@@ -837,45 +837,45 @@ namespace Ps2ParametersManager
             switch (sValue)
             {
                         case "Europe":
-                            uiValue3 = (ushort)EnumZON.Europe;
+                            uiArea = (ushort)EnumZON.Europe;
                             break;
                         case "Asia":
-                            uiValue3 = (ushort)EnumZON.Asia;
+                            uiArea = (ushort)EnumZON.Asia;
                             break;
                         case "Zone":
-                            uiValue3 = (ushort)EnumZON.Zone;
+                            uiArea = (ushort)EnumZON.Zone;
                             break;
                         default:
-                            uiValue3 = (ushort)EnumZON.None;
+                            uiArea = (ushort)EnumZON.None;
                             break;
                     }
 
             // The area value is keyed ZON for the ATV31 and ARE for the ATV312.
             if (driveRef == "DriveAtv31")
             {
-                ValueByMnemo.Add("ZON", uiValue3);
+                ValueByMnemo.Add("ZON", uiArea);
             }
             else
             {
-                ValueByMnemo.Add("ARE", uiValue3);
+                ValueByMnemo.Add("ARE", uiArea);
             }
 
             IAttribute sfe1 = refParam.GetAttribute(driveRef + "_SFE1");
             if (sfe1 != null)
             {
                 sValue = sfe1.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiValue4) && parseStatus;
+                parseStatus = ushort.TryParse(sValue, out uiSfe1) && parseStatus;
             }
 
-            ValueByMnemo.Add("SFE1", uiValue4);
+            ValueByMnemo.Add("SFE1", uiSfe1);
 
             IAttribute sfe2 = refParam.GetAttribute(driveRef + "_SFE2");
             if (sfe2 != null)
             {
                 sValue = sfe2.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiValue5) && parseStatus;
+                parseStatus = ushort.TryParse(sValue, out uiSfe2) && parseStatus;
             }
-            ValueByMnemo.Add("SFE2", uiValue5);
+            ValueByMnemo.Add("SFE2", uiSfe2);
 
             // O1CT and GPRX exist only for the ATV312.
             if (driveRef == "DriveAtv312")
@@ -884,18 +884,18 @@ namespace Ps2ParametersManager
                 if (O1CT != null)
                 {
                     sValue = O1CT.AsString();
-                    parseStatus = ushort.TryParse(sValue, out uiValue6) && parseStatus;
+                    parseStatus = ushort.TryParse(sValue, out uiO1ct) && parseStatus;
                 }
 
-                ValueByMnemo.Add("O1CT", uiValue6);
+                ValueByMnemo.Add("O1CT", uiO1ct);
 
                 IAttribute GPRX = refParam.GetAttribute(driveRef + "_GPRX");
                 if (GPRX != null)
                 {
                     sValue = GPRX.AsString();
-                    parseStatus = ushort.TryParse(sValue, out uiValue7) && parseStatus;
+                    parseStatus = ushort.TryParse(sValue, out uiGprx) && parseStatus;
                 }
-                ValueByMnemo.Add("GPRX", (ushort)uiValue7);
+                ValueByMnemo.Add("GPRX", (ushort)uiGprx);
             }
            
         }
@@ -908,9 +908,9 @@ namespace Ps2ParametersManager
            
             IDeviceBrick subDevice = null;
             bool isOnline = false;
-            IDeviceBrick subDevice1 = this.Kernel.ElementsProvider.GetElement<DeviceBrick>(MODEL_PATH);
+            IDeviceBrick systemDevice = this.Kernel.ElementsProvider.GetElement<DeviceBrick>(MODEL_PATH);
                
-            IParametersManagerPort extraDataModel = subDevice1.ExtraDataParametersManager;
+            IParametersManagerPort extraDataModel = systemDevice.ExtraDataParametersManager;
             if (extraDataModel != null)
             {
                 IModel EnvironmentModel = extraDataModel.GetModel(ENVIRONMENT_MODEL_ID);
@@ -936,7 +936,7 @@ namespace Ps2ParametersManager
                     {
                         this.gatingOffActivated = ((isMotorRunning || isCurrentInjection) && isOnline);
 
-                        foreach (IDeviceBrick si in subDevice1.SubDevices.Values)
+                        foreach (IDeviceBrick si in systemDevice.SubDevices.Values)
                         {
                             subDevice = si;
                         }
@@ -1144,7 +1144,7 @@ namespace Ps2ParametersManager
 			
 			if (attrMnemoValue != null && attrDisplayedMnemoValue != null)
 			{
-				string s2;
+				string interpreterDisplayedValue;
 				int newValue = 0;
 
                 //Update value
@@ -1153,7 +1153,7 @@ namespace Ps2ParametersManager
 					lock (m_LockingObject)
 					{
 						newValue = ps2Interpreter.GetNumericalParameterDefaultValue(sMnemo);
-                        s2 = ps2Interpreter.GetParameterDisplayedDefaultValue(sMnemo);
+                        interpreterDisplayedValue = ps2Interpreter.GetParameterDisplayedDefaultValue(sMnemo);
 					}
 
 					attrMnemoValue.ChangeFrom(this, newValue);
@@ -1163,30 +1163,30 @@ namespace Ps2ParametersManager
 					lock (m_LockingObject)
 					{
 						newValue = ps2Interpreter.GetParameterCurrentValue(sMnemo);
-                        s2 = ps2Interpreter.GetParameterDisplayedCurrentValue(sMnemo);
+                        interpreterDisplayedValue = ps2Interpreter.GetParameterDisplayedCurrentValue(sMnemo);
 					}
 
 					attrMnemoValue.ChangeFrom(this, newValue);
 				}
                 // Hack to triger the displayed value update : we set triger the event, but the value does not mater as we will replace it bellow with the displayed value.
                 attrMnemoValue.AsString();
-				string s1 = attrMnemoValue.AsDisplayedValue();
-                string s1String = attrDisplayedMnemoValue.AsString();
-                string s2s=null;
+				string attributeDisplayedValue = attrMnemoValue.AsDisplayedValue();
+                string oldDisplayedValue = attrDisplayedMnemoValue.AsString();
+                string newDisplayedValue=null;
                 // Enum types display their own text for the new value. Other types display the
                 // interpreter's formatted string.
                 if (attrMnemoValue.DataType is IEnumDerivedType)
                 {
-                    s2s = s1;
+                    newDisplayedValue = attributeDisplayedValue;
                 }
                 else
                 {
-                    s2s = s2;
+                    newDisplayedValue = interpreterDisplayedValue;
                 }
                 // Writes only when the text differs, so unchanged parameters raise no events.
-                if (!s1String.Equals(s2s))
+                if (!oldDisplayedValue.Equals(newDisplayedValue))
                 {
-                    attrDisplayedMnemoValue.ChangeFromString(this, s2s);
+                    attrDisplayedMnemoValue.ChangeFromString(this, newDisplayedValue);
                 }
 			}
 		}
@@ -1241,9 +1241,9 @@ namespace Ps2ParametersManager
         }
         protected virtual void UpdateParameterDisplayedMaxValueAttribute(string sMnemo, IParameter parameter)
         {
-            IExtendedAttribute attrMinValue = parameter.GetAttribute(_ATTRIBUTE_DISPLAYED_MAXVALUE);
+            IExtendedAttribute attrMaxValue = parameter.GetAttribute(_ATTRIBUTE_DISPLAYED_MAXVALUE);
 
-            if (attrMinValue != null)
+            if (attrMaxValue != null)
             {
                 string newValue = string.Empty;
 
@@ -1253,18 +1253,18 @@ namespace Ps2ParametersManager
                 }
 
                 String value = newValue.ToString();
-                if (!value.Equals(attrMinValue.AsString()))
+                if (!value.Equals(attrMaxValue.AsString()))
                 {
-                    attrMinValue.ChangeFromString(this, value);
+                    attrMaxValue.ChangeFromString(this, value);
                 }
             }
         }
 
 		protected virtual void UpdateSimpleParameterMaxValueAttribute(string sMnemo, IParameter parameter)
 		{
-			IExtendedAttribute attrMinValue = parameter.GetAttribute(_ATTRIBUTE_MAXVALUE);
+			IExtendedAttribute attrMaxValue = parameter.GetAttribute(_ATTRIBUTE_MAXVALUE);
             
-            if (attrMinValue != null)
+            if (attrMaxValue != null)
             {
             int newValue = -1;
                 
@@ -1274,9 +1274,9 @@ namespace Ps2ParametersManager
                 }
                 
                 String value = newValue.ToString();
-                if (!value.Equals(attrMinValue.AsString()))
+                if (!value.Equals(attrMaxValue.AsString()))
                 {
-                    attrMinValue.ChangeFromString(this, value);	
+                    attrMaxValue.ChangeFromString(this, value);	
                 }
 			
         }
@@ -1298,20 +1298,20 @@ namespace Ps2ParametersManager
 
             
             IRange parameterRange = ((IAttribute)parameter.GetAttribute(_ATTRIBUTE_VALUE)).Range;
-            List<IValueRange> range = new List<IValueRange>();
+            List<IValueRange> keptRanges = new List<IValueRange>();
 
             foreach (IValueRange vr in parameterRange.AllowedValues)
             {
                 if (!(vr is ISetRange))
                 {
-                    range.Add(vr);
+                    keptRanges.Add(vr);
                 }
             }
             parameterRange.Clear();
 
-            foreach (IValueRange range1 in range)
+            foreach (IValueRange keptRange in keptRanges)
             {
-                parameterRange.AddAllowedRange(range1);
+                parameterRange.AddAllowedRange(keptRange);
             }
 
             foreach (string value in aMap.Values)
