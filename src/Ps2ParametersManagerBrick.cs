@@ -151,14 +151,14 @@ namespace Ps2ParametersManager
 
             if (dataTypesFolderNode != null)
 	        {
-		        this.dataTypesFolder = (string)dataTypesFolderNode.Attributes["folder"].Value;
+		        this.dataTypesFolder = dataTypesFolderNode.Attributes["folder"].Value;
 	        }
 
             XmlNode operationsFolderNode = configDocument.DocumentElement.SelectSingleNode("AdditionalOperationsFolder");
 
             if (operationsFolderNode != null)
 	        {
-		        this.operationsFolder = (string)operationsFolderNode.Attributes["folder"].Value;
+		        this.operationsFolder = operationsFolderNode.Attributes["folder"].Value;
 	        }
 
 			this.parameterManagerPort = new Ps2ParametersManagerPort(this, this);
@@ -168,7 +168,7 @@ namespace Ps2ParametersManager
 
             if (ps2PamDllPathNode != null)
             {
-                this.ps2PamDllPath = (string)ps2PamDllPathNode.Attributes[_OPERATIONS_FILE_XML_ATTRIBUTE_NAME].Value;
+                this.ps2PamDllPath = ps2PamDllPathNode.Attributes[_OPERATIONS_FILE_XML_ATTRIBUTE_NAME].Value;
             }
 
             // PAM XML files
@@ -176,7 +176,7 @@ namespace Ps2ParametersManager
 
             if (ps2PamXmlPathNode != null)
             {
-                this.ps2PamFilePath = (string)ps2PamXmlPathNode.Attributes[_OPERATIONS_FILE_XML_ATTRIBUTE_NAME].Value;
+                this.ps2PamFilePath = ps2PamXmlPathNode.Attributes[_OPERATIONS_FILE_XML_ATTRIBUTE_NAME].Value;
             }
         }
 
@@ -214,7 +214,7 @@ namespace Ps2ParametersManager
         /// </summary>
         private void RemoveSelectPrintableDataMenuItem()
         {
-            DeviceBrick device = (DeviceBrick)this.Kernel.ElementsProvider.GetElement<DeviceBrick>(MODEL_PATH);
+            DeviceBrick device = this.Kernel.ElementsProvider.GetElement<DeviceBrick>(MODEL_PATH);
             if (device != null)
             {
                 IAttribute mode_atv31 = device.ParametersManager.GetAttribute(MODE_ATB_ATV31);
@@ -268,14 +268,14 @@ namespace Ps2ParametersManager
                                 IParameter parameter = slowModel.GetParameters()[i];
                                 if (parameter != null)
                                 {
-                                    ((IAttribute)parameter.GetAttribute("ParameterDeviceName")).ChangeFrom(this, subDevicePath);
+                                    parameter.GetAttribute("ParameterDeviceName").ChangeFrom(this, subDevicePath);
                                 }
                             }
                             #region parameterPath
-                            ((IAttribute)slowModel.GetParameters()[0].GetAttribute("ParameterPath")).ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#FRH");
-                            ((IAttribute)slowModel.GetParameters()[1].GetAttribute("ParameterPath")).ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#RFR");
-                            ((IAttribute)slowModel.GetParameters()[2].GetAttribute("ParameterPath")).ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#LCR");
-                            ((IAttribute)slowModel.GetParameters()[3].GetAttribute("ParameterPath")).ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#ULN");
+                            slowModel.GetParameters()[0].GetAttribute("ParameterPath").ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#FRH");
+                            slowModel.GetParameters()[1].GetAttribute("ParameterPath").ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#RFR");
+                            slowModel.GetParameters()[2].GetAttribute("ParameterPath").ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#LCR");
+                            slowModel.GetParameters()[3].GetAttribute("ParameterPath").ChangeFrom(this, "MDL#DeviceParameters|CFG#RAM|PRM#ULN");
                             #endregion
                         }
                     }
@@ -895,7 +895,7 @@ namespace Ps2ParametersManager
                     sValue = GPRX.AsString();
                     parseStatus = ushort.TryParse(sValue, out uiGprx) && parseStatus;
                 }
-                ValueByMnemo.Add("GPRX", (ushort)uiGprx);
+                ValueByMnemo.Add("GPRX", uiGprx);
             }
            
         }
@@ -929,8 +929,8 @@ namespace Ps2ParametersManager
                     {
                         isOnline = false;
                     }
-                    bool isMotorRunning = ((IAttribute)deviceConfig.GetParameter(MOTOR_RUNNING).GetAttribute(VALUE_ATT_ID)).AsBoolean();
-                    bool isCurrentInjection = ((IAttribute)deviceConfig.GetParameter(CURRENT_INJECTION).GetAttribute(VALUE_ATT_ID)).AsBoolean();
+                    bool isMotorRunning = deviceConfig.GetParameter(MOTOR_RUNNING).GetAttribute(VALUE_ATT_ID).AsBoolean();
+                    bool isCurrentInjection = deviceConfig.GetParameter(CURRENT_INJECTION).GetAttribute(VALUE_ATT_ID).AsBoolean();
                     
                     if (this.gatingOffActivated != ((isMotorRunning || isCurrentInjection) && isOnline))
                     {
@@ -949,9 +949,9 @@ namespace Ps2ParametersManager
                             {
                                 // Only parameters that are not already read-only are changed, so
                                 // parameters already read-only stay read-only.
-                                if (!((IAttribute)param.GetAttribute(_ATTRIBUTE_READ_ONLY)).AsBoolean())
+                                if (!param.GetAttribute(_ATTRIBUTE_READ_ONLY).AsBoolean())
                                 {
-                                    ((IAttribute)param.GetAttribute(_ATTRIBUTE_READ_ONLY)).ChangeFrom(this, this.gatingOffActivated);
+                                    param.GetAttribute(_ATTRIBUTE_READ_ONLY).ChangeFrom(this, this.gatingOffActivated);
                                 }
                             }
                         }
@@ -1297,7 +1297,7 @@ namespace Ps2ParametersManager
 			}
 
             
-            IRange parameterRange = ((IAttribute)parameter.GetAttribute(_ATTRIBUTE_VALUE)).Range;
+            IRange parameterRange = parameter.GetAttribute(_ATTRIBUTE_VALUE).Range;
             List<IValueRange> keptRanges = new List<IValueRange>();
 
             foreach (IValueRange vr in parameterRange.AllowedValues)
