@@ -771,9 +771,7 @@ namespace Ps2ParametersManager
         public void retrieveExtendedValues(out Dictionary<string, ushort> ValueByMnemo)
         {
             ValueByMnemo = new Dictionary<string, ushort>();
-            bool parseStatus = true;
-            string PMFullId = string.Empty;
-            PMFullId = "ATV31#SystemDeviceModule#SystemDeviceModule.CD.ParameterModel";
+            string PMFullId = "ATV31#SystemDeviceModule#SystemDeviceModule.CD.ParameterModel";
 			IConfiguration sysConfig = this.Kernel.ElementsProvider.GetElement<ParametersManagerBrick>(PMFullId).GetModel("Topology").GetConfiguration("System_New");
 
 			IConfiguration driveAtv31Config = sysConfig.GetSubConfiguration("DriveAtv31_New");
@@ -805,7 +803,7 @@ namespace Ps2ParametersManager
             if (ncv != null)
             {
                 sValue = ncv.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiNcv) && parseStatus;
+                ushort.TryParse(sValue, out uiNcv);
             }
 
             ValueByMnemo.Add("NCV", uiNcv);
@@ -815,7 +813,7 @@ namespace Ps2ParametersManager
             if (VCAL != null)
             {
                 sValue = VCAL.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiVcal) && parseStatus;
+                ushort.TryParse(sValue, out uiVcal);
             }
             ValueByMnemo.Add("VCAL", uiVcal);
 
@@ -823,7 +821,7 @@ namespace Ps2ParametersManager
             if (spn != null)
             {
                 sValue = spn.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiSpn) && parseStatus;
+                ushort.TryParse(sValue, out uiSpn);
             }
             ValueByMnemo.Add("SPN", uiSpn);
             
@@ -864,7 +862,7 @@ namespace Ps2ParametersManager
             if (sfe1 != null)
             {
                 sValue = sfe1.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiSfe1) && parseStatus;
+                ushort.TryParse(sValue, out uiSfe1);
             }
 
             ValueByMnemo.Add("SFE1", uiSfe1);
@@ -873,7 +871,7 @@ namespace Ps2ParametersManager
             if (sfe2 != null)
             {
                 sValue = sfe2.AsString();
-                parseStatus = ushort.TryParse(sValue, out uiSfe2) && parseStatus;
+                ushort.TryParse(sValue, out uiSfe2);
             }
             ValueByMnemo.Add("SFE2", uiSfe2);
 
@@ -884,7 +882,7 @@ namespace Ps2ParametersManager
                 if (O1CT != null)
                 {
                     sValue = O1CT.AsString();
-                    parseStatus = ushort.TryParse(sValue, out uiO1ct) && parseStatus;
+                    ushort.TryParse(sValue, out uiO1ct);
                 }
 
                 ValueByMnemo.Add("O1CT", uiO1ct);
@@ -893,7 +891,7 @@ namespace Ps2ParametersManager
                 if (GPRX != null)
                 {
                     sValue = GPRX.AsString();
-                    parseStatus = ushort.TryParse(sValue, out uiGprx) && parseStatus;
+                    ushort.TryParse(sValue, out uiGprx);
                 }
                 ValueByMnemo.Add("GPRX", uiGprx);
             }
@@ -1232,10 +1230,9 @@ namespace Ps2ParametersManager
                     newValue = ps2Interpreter.GetParameterDisplayedMinValue(sMnemo);
                 }
 
-                String value = newValue.ToString();
-                if (!value.Equals(attrMinValue.AsString()))
+                if (!newValue.Equals(attrMinValue.AsString()))
                 {
-                    attrMinValue.ChangeFromString(this, value);
+                    attrMinValue.ChangeFromString(this, newValue);
                 }
             }
         }
@@ -1252,10 +1249,9 @@ namespace Ps2ParametersManager
                     newValue = ps2Interpreter.GetParameterDisplayedMaxValue(sMnemo);
                 }
 
-                String value = newValue.ToString();
-                if (!value.Equals(attrMaxValue.AsString()))
+                if (!newValue.Equals(attrMaxValue.AsString()))
                 {
-                    attrMaxValue.ChangeFromString(this, value);
+                    attrMaxValue.ChangeFromString(this, newValue);
                 }
             }
         }
@@ -1547,9 +1543,7 @@ namespace Ps2ParametersManager
 
 		public string GetParamterUId(string param)
 		{
-            string uids = string.Empty;
-            uids = ps2Interpreter.getParameterUnitId(param);
-            return uids;
+            return ps2Interpreter.getParameterUnitId(param);
 		}
 
         /// <summary>
